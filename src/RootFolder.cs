@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Windows.Forms;
 using Cyrofen.Utilities;
-using SecureIdentity.PeldavelSecurity;
 using Providers;
 using System.Windows;
 using System.Security.Permissions;

@@ -53,7 +53,8 @@ namespace SearchLocal
 				return;
 			}
 
-			Results.Clear();
+			if (!m_bIsRefreshing)
+				Results.Clear();
 			List<ISearchResultViewModel> results = new List<ISearchResultViewModel>();
 
 			// A buffer size of 1 means UpdateUI gets its first chance to publish partial results
@@ -279,7 +280,7 @@ namespace SearchLocal
 						}
 
 						string pathHumanVisible = null;
-						if (CanAddSearchResult(fullPath, bDoingIfNotTheseFilter, out pathHumanVisible))
+						if (CanAddSearchResult(fullPath, bDoingIfNotTheseFilter, ref pathHumanVisible))
 						{
 							results.Add(new FileSystemItemViewModel(fullPath, pathHumanVisible));
 						}
@@ -351,7 +352,7 @@ namespace SearchLocal
 						break;
 					}
 
-					// Check results list, not Results, since it was cleared when refreshing
+					// Check results list, not Results, since Results still holds the old hits when refreshing
 					if (m_bIsRefreshing && results.Count >= MaxNumResultsToGet)
 					{
 						break;

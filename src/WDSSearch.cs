@@ -52,7 +52,8 @@ namespace SearchLocal
 				}
 			}
 
-			Results.Clear();
+			if (!m_bIsRefreshing)
+				Results.Clear();
 
 			m_nNumToBuffer = 1;
 			Progress = 0.0;
@@ -239,7 +240,7 @@ namespace SearchLocal
 							}
 
 							string pathHumanVisible = null;
-							if (CanAddSearchResult(localPath, bDoingIfNotTheseFilter, out pathHumanVisible))
+							if (CanAddSearchResult(localPath, bDoingIfNotTheseFilter, ref pathHumanVisible))
 							{
 								results.Add(new FileSystemItemViewModel(localPath, pathHumanVisible));
 							}
@@ -342,7 +343,7 @@ namespace SearchLocal
 			foreach (ISearchFolder item in m_searchScope.Subfolders)
 			{
 				string pathHumanVisible = null;
-				if (CanAddSearchResult(item.Path, false, out pathHumanVisible))
+				if (CanAddSearchResult(item.Path, false, ref pathHumanVisible))
 				{
 					results.Add(new FileSystemItemViewModel(item.Path, pathHumanVisible));
 				}

@@ -1,0 +1,51 @@
+using System.ComponentModel;
+using System.IO;
+using System.Linq;
+using Providers;
+using Xunit;
+
+namespace SearchLocal.Tests
+{
+    /// <summary>
+    /// Job 8: the results follow the disk while the search listens for changes.
+    /// </summary>
+    public class LiveUpdateTests
+    {
+        [Fact]
+        public void ResultsFollowTheDiskWhileListeningAndANewFolderBringsARefresh()
+        {
+            string folder = Host.Folder(false, "report-old.txt", "report-gone.txt", "report-changed.txt");
+            LocalProvider provider = Host.Provider();
+            ISearch search = provider.NewSearch(provider.GetFolder(folder), true);
+            search.Tokens = Host.List("report");
+            search.FilterListByFileExtensions = Host.List(".txt");
+            search.Recursive = true;
+            search.ListenForChanges(true);
+            Host.Run(search);
+            string found = "report-changed.txt,report-gone.txt,report-old.txt";
+            Assert.Equal(found, Host.Found(search, folder));
+
+            bool bThumbnail = false;
+            ISearchResultViewModel changed = search.Results.Single(result => result.URI.EndsWith("changed.txt"));
+            ((INotifyPropertyChanged)changed).PropertyChanged += (sender, e) => bThumbnail |= e.PropertyName == "Thumbnail";
+            File.AppendAllText(changed.URI, "more");
+            File.WriteAllText(Path.Combine(folder, "report-new.txt"), "");
+            File.WriteAllText(Path.Combine(folder, "other.txt"), "");
+            File.Delete(Path.Combine(folder, "report-gone.txt"));
+            File.Move(Path.Combine(folder, "report-old.txt"), Path.Combine(folder, "report-renamed.txt"));
+            found = "report-changed.txt,report-new.txt,report-renamed.txt";
+            Assert.True(Host.WaitFor(() => Host.Found(search, folder) == found && bThumbnail, 5000), Host.Found(search, folder));
+
+            // A folder moved in brings no event for what it holds: the refresh finds it
+            string moved = Host.Folder(false, "report-moved.txt");
+            Directory.Move(moved, Path.Combine(folder, "moved"));
+            found = "moved/report-moved.txt," + found;
+            Assert.True(Host.WaitFor(() => Host.Found(search, folder) == found, 5000), Host.Found(search, folder));
+
+            search.ListenForChanges(false);
+            File.WriteAllText(Path.Combine(folder, "report-late.txt"), "");
+            Host.WaitFor(() => false, 1000);
+            Assert.Equal(found, Host.Found(search, folder));
+        }
+    }
+}
