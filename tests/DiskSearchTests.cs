@@ -29,10 +29,11 @@ namespace SearchLocal.Tests
         [Fact]
         public void ResultsStopAtTheCap()
         {
-            string folder = Host.Folder(false, "1.txt", "2.txt", "3.txt", "4.txt", "sub/5.txt");
-            ISearch search = Host.Search(folder, null, s => { s.Recursive = true; s.MaxNumResultsToGet = 2; });
+            // Past 30 results they are pushed in batches, which must stop at the cap too
+            string folder = Host.Folder(false, Enumerable.Range(0, 40).Select(n => n + ".txt").Concat(new[] { "sub/x.txt" }).ToArray());
+            ISearch search = Host.Search(folder, null, s => { s.Recursive = true; s.MaxNumResultsToGet = 35; });
 
-            Assert.Equal(2, search.Results.Count);
+            Assert.Equal(35, search.Results.Count);
         }
 
         [Fact]

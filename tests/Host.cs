@@ -26,7 +26,7 @@ namespace SearchLocal.Tests
         static Host()
         {
             Environment.SetEnvironmentVariable("SEARCHLOCAL_INDEXED_FOLDERS", IndexedRoot);
-            AppDomain.CurrentDomain.ProcessExit += delegate { Directory.Delete(Root, true); };
+            AppDomain.CurrentDomain.DomainUnload += delegate { Directory.Delete(Root, true); };
         }
 
         /// <summary>

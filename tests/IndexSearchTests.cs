@@ -48,9 +48,9 @@ namespace SearchLocal.Tests
         }
 
         [Fact]
-        public void SeveralIndexedFoldersAreQueriedTogether()
+        public void SeveralFoldersAreAddedToTheCrawlScopeAndQueriedTogether()
         {
-            string first = Host.Folder(true, "report-1.txt"), second = Host.Folder(true, "report-2.txt");
+            string first = Host.Folder(true, "report-1.txt"), second = Host.Folder(false, "report-2.txt");
             Host.Folder(true, "report-3.txt");
             ISearch search = Host.Search(first, "report", s =>
             {

@@ -1,3 +1,4 @@
+using System;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
@@ -29,23 +30,30 @@ namespace SearchLocal.Tests
             ISearchResultViewModel changed = search.Results.Single(result => result.URI.EndsWith("changed.txt"));
             ((INotifyPropertyChanged)changed).PropertyChanged += (sender, e) => bThumbnail |= e.PropertyName == "Thumbnail";
             File.AppendAllText(changed.URI, "more");
-            File.WriteAllText(Path.Combine(folder, "report-new.txt"), "");
-            File.WriteAllText(Path.Combine(folder, "other.txt"), "");
-            File.Delete(Path.Combine(folder, "report-gone.txt"));
-            File.Move(Path.Combine(folder, "report-old.txt"), Path.Combine(folder, "report-renamed.txt"));
-            found = "report-changed.txt,report-new.txt,report-renamed.txt";
-            Assert.True(Host.WaitFor(() => Host.Found(search, folder) == found && bThumbnail, 5000), Host.Found(search, folder));
+            Assert.True(Host.WaitFor(() => bThumbnail, 5000));
 
+            // One change at a time: Mono's watcher raises its events on several threads at once
+            Change(search, folder, () => File.WriteAllText(Path.Combine(folder, "report-new.txt"), ""),
+                "report-changed.txt,report-gone.txt,report-new.txt,report-old.txt");
+            Change(search, folder, () => File.Delete(Path.Combine(folder, "report-gone.txt")),
+                "report-changed.txt,report-new.txt,report-old.txt");
+            Change(search, folder, () => File.Move(Path.Combine(folder, "report-old.txt"), Path.Combine(folder, "report-renamed.txt")),
+                "report-changed.txt,report-new.txt,report-renamed.txt");
             // A folder moved in brings no event for what it holds: the refresh finds it
             string moved = Host.Folder(false, "report-moved.txt");
-            Directory.Move(moved, Path.Combine(folder, "moved"));
-            found = "moved/report-moved.txt," + found;
-            Assert.True(Host.WaitFor(() => Host.Found(search, folder) == found, 5000), Host.Found(search, folder));
+            found = "moved/report-moved.txt,report-changed.txt,report-new.txt,report-renamed.txt";
+            Change(search, folder, () => Directory.Move(moved, Path.Combine(folder, "moved")), found);
 
             search.ListenForChanges(false);
             File.WriteAllText(Path.Combine(folder, "report-late.txt"), "");
             Host.WaitFor(() => false, 1000);
             Assert.Equal(found, Host.Found(search, folder));
+        }
+
+        private static void Change(ISearch search, string folder, Action change, string found)
+        {
+            change();
+            Assert.True(Host.WaitFor(() => Host.Found(search, folder) == found, 5000), Host.Found(search, folder));
         }
     }
 }

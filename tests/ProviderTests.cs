@@ -25,9 +25,10 @@ namespace SearchLocal.Tests
             Assert.IsType<MyComputerFolder>(top[3]);
             Assert.IsType<NetworkFolder>(top[4]);
 
+            string disc = Host.Folder(false);
+            Assert.DoesNotContain(disc, top[3].Subfolders.Select(folder => folder.Path));
             bool bNotified = false;
             provider.PropertyChanged += (sender, e) => bNotified |= e.PropertyName == "RootFolder";
-            string disc = Host.Folder(false);
             Host.Shell("truncate -s 4M " + disc + ".img && mkfs.ext2 -q -F " + disc + ".img && mount -o loop " + disc + ".img " + disc);
             try
             {
