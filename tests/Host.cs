@@ -61,7 +61,8 @@ namespace SearchLocal.Tests
         }
 
         /// <summary>
-        /// Opens a search as the host does (browsing when words is null), sets it up and runs it.
+        /// Opens a search as the host does (browsing when words is null), of .txt files unless set up
+        /// otherwise, and runs it.
         /// </summary>
         public static ISearch Search(object scope, string words, Action<ISearch> setUp)
         {
