@@ -216,7 +216,8 @@ namespace Microsoft.Search.Interop
             if (scopes.Count > 0)
             {
                 roots = scopes.Where(scope => included.Any(folder => CSearchCrawlScopeManager.IsAtOrUnder(scope, folder)))
-                    .Concat(included.Where(folder => scopes.Any(scope => CSearchCrawlScopeManager.IsAtOrUnder(folder, scope))));
+                    .Concat(included.Where(folder => scopes.Any(scope => CSearchCrawlScopeManager.IsAtOrUnder(folder, scope))))
+                    .Distinct();
             }
 
             List<string> items = new List<string>();
