@@ -84,9 +84,8 @@ namespace SearchLocal
                 //
                 if (!m_FolderWatcher.EnableRaisingEvents)
                 {
-                    // Guarded by EnableRaisingEvents so a repeated call does not attach the
-                    // handlers twice; note that this branch attaches handlers but never sets
-                    // EnableRaisingEvents to true itself.
+                    // Guarded by EnableRaisingEvents, which this branch turns on, so a repeated
+                    // call does not attach the handlers twice.
                     m_FolderWatcher.Path = m_searchScope.Path;
                     m_FolderWatcher.Filter = "";
                     // Subfolders are watched only when the search itself is recursive, so events
@@ -101,6 +100,7 @@ namespace SearchLocal
                     m_FolderWatcher.Deleted += new FileSystemEventHandler(OnDeleted);
                     m_FolderWatcher.Renamed += new RenamedEventHandler(OnRename);
                     m_FolderWatcher.Error   += new ErrorEventHandler(OnError);
+                    m_FolderWatcher.EnableRaisingEvents = true;
                 }
             }
             else
@@ -120,8 +120,11 @@ namespace SearchLocal
         protected override void OnDispose()
         {
             // Detach the watcher handlers first so no event reaches this search once it is being
-            // disposed.
+            // disposed; the watcher itself goes even when the scope folder is gone, and so does a
+            // pending refresh.
             ListenForChanges(false);
+            m_FolderWatcher.Dispose();
+            m_UpdateTimer.Stop();
             base.OnDispose();
         }
 

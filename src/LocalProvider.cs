@@ -24,7 +24,7 @@ namespace SearchLocal
         /// case get separate entries.
         /// </summary>
         private Dictionary<string, CachedMetaData> m_FileToMetadata = null; // file-names to CachedMetaData caching
-        private bool m_bReadMetaData = false;
+        private volatile bool m_bReadMetaData = false;
 
         public LocalProvider()
         {
@@ -246,10 +246,11 @@ namespace SearchLocal
         {
             // this call is non-blocking...join/wait for caching to be ready 
             // since it might have already finished, no need to wait...
-            if (m_TemplateTypes == null)
+            if (!m_bReadMetaData)
             {
-                // The cheap null check outside the lock skips the lock on most calls; ReadMetaData
-                // checks its flag again, so it runs only once.
+                // The cheap flag check outside the lock skips the lock on most calls; the flag is
+                // set only once the lists are filled, and ReadMetaData checks it again, so it runs
+                // only once.
                 lock (this)
                 {
                     ReadMetaData();
@@ -263,7 +264,7 @@ namespace SearchLocal
         {
             // this call is non-blocking...join/wait for caching to be ready 
             // since it might have already finished, no need to wait...
-           if (m_TemplateIndustries == null)
+           if (!m_bReadMetaData)
            {
                lock (this)
                {
@@ -276,7 +277,7 @@ namespace SearchLocal
         public CachedMetaData GetCachedMetaData(string filePath)
         {
             // this call is non-blocking only if the cache has already been read & cached
-            if (m_FileToMetadata == null)
+            if (!m_bReadMetaData)
             {
                 lock (this)
                 {
@@ -289,9 +290,12 @@ namespace SearchLocal
             // if m_FileToMetadata[filePath] exists, then we have cached info =>
             // => speedup the query, as this is faster than FillContainer/CdrContainer properties!
             //
-            if (m_FileToMetadata.TryGetValue(filePath, out metaData))
+            lock (m_FileToMetadata)
             {
-                return metaData;
+                if (m_FileToMetadata.TryGetValue(filePath, out metaData))
+                {
+                    return metaData;
+                }
             }
             
             // return our metadata object with our results
@@ -423,9 +427,12 @@ namespace SearchLocal
 
                         cdrFile.Close();
 
-                        // Add industry info to lists
-                        AddCategory(metaData.Template_Type, false);
-                        AddCategory(metaData.Template_Industry, true);
+                        // Add industry info to lists, under the lock that ReadMetaData fills them in
+                        lock (this)
+                        {
+                            AddCategory(metaData.Template_Type, false);
+                            AddCategory(metaData.Template_Industry, true);
+                        }
                     }
                 }
 

@@ -32,6 +32,13 @@ namespace SearchLocal
 			m_includeFilterList = GetFilterListByFileExtensions();
 			m_includeIfNotTheseFilterList = GetFilterIfNotTheseListByFileExtensions();
 
+			// With no tokens the scope is not swapped and nothing is cleared or searched, so earlier
+			// results stay on screen.
+			if (Tokens == null)
+			{
+				return;
+			}
+
 			ISearchFolder oldSavedFolderObjectForCleanup = null;
 
 			// Swaps the scope for a fresh folder from the local provider; the swapped-in object is
@@ -45,12 +52,6 @@ namespace SearchLocal
 					oldSavedFolderObjectForCleanup = m_searchScope;
 					m_searchScope = provider.GetFolder(m_searchScope.Path);
 				}
-			}
-
-			// With no tokens nothing is cleared or searched, so earlier results stay on screen.
-			if (Tokens == null)
-			{
-				return;
 			}
 
 			if (!m_bIsRefreshing)

@@ -24,8 +24,8 @@ namespace SearchLocal
 
 
 		/// <summary>
-		/// Watchers are made here, but they only raise events after StartListening and
-		/// ListenForChanges.
+		/// Watchers are made here, but they only raise events once ListenForChanges(true) has
+		/// attached the handlers and turned them on.
 		/// </summary>
 		public WDSSearch(LocalProvider provider, ISearchFolder searchScope, List<ISearchFolder> listenFolders)
 			: base(provider, searchScope)
@@ -66,18 +66,20 @@ namespace SearchLocal
 			CSearchCatalogManager catalogManagerIndex = manager.GetCatalog("SystemIndex");
 			CSearchCrawlScopeManager crawlScopeManager = catalogManagerIndex.GetCrawlScopeManager();
 
-			// Resets the system-wide crawl scopes to their defaults, then adds the searched
-			// folders as rules and saves them into the shared index catalogue.
-			crawlScopeManager.RevertToDefaultScopes();
-
+			// Adds the searched folders that the crawl scope does not hold yet as rules and saves
+			// them into the shared index catalogue; the user's own rules are left as they are.
 			if (MultipleSearchFolders != null && MultipleSearchFolders.Count > 0)
 			{
 				foreach (ISearchFolder folder in MultipleSearchFolders)
 				{
-					crawlScopeManager.AddUserScopeRule("file:///" + folder.Path + "\\", 1, 1, (uint)0);
+					if (crawlScopeManager.IncludedInCrawlScope(folder.Path) == 0)
+					{
+						crawlScopeManager.AddUserScopeRule("file:///" + folder.Path + "\\", 1, 1, (uint)0);
+					}
 				}
 			}
-			else if (m_searchScope != null && !(m_searchScope is MyComputerFolder))
+			else if (m_searchScope != null && !(m_searchScope is MyComputerFolder) &&
+				crawlScopeManager.IncludedInCrawlScope(m_searchScope.Path) == 0)
 			{
 				crawlScopeManager.AddUserScopeRule("file:///" + m_searchScope.Path + "\\", 1, 1, (uint)0);
 			}
@@ -96,7 +98,8 @@ namespace SearchLocal
 			// This allows us to do a "IncludedExtensions* = "ext1" OR
 			// IncludedExtensions = ext2", etc, in one search
 
-			string[] whereCommands = new string[m_includeFilterList.Count / 70 + 1];
+			// One batch per 70 extensions, and one when there are none.
+			string[] whereCommands = new string[Math.Max(1, (m_includeFilterList.Count + 69) / 70)];
 
 			if (MultipleSearchFolders != null && MultipleSearchFolders.Count > 0)
 			{
@@ -170,10 +173,17 @@ namespace SearchLocal
 				}
 			}
 
-			// When there are no tokens this returns before any results or progress are published,
-			// even though the crawl scopes were already changed.
+			// When there are no tokens nothing is asked of the index and the search ends here,
+			// after the crawl scopes were already changed.
 			if (String.IsNullOrEmpty(strQuery))
 			{
+				Progress = 100.0;
+				if (oldSavedFolderObjectForCleanup != null)
+				{
+					m_searchScope.Dispose();
+					m_searchScope = oldSavedFolderObjectForCleanup;
+				}
+				StartListening();
 				return;
 			}
 
@@ -188,81 +198,83 @@ namespace SearchLocal
 				queryHelper.QueryWhereRestrictions = whereCommand;
 				string strSQL = queryHelper.GenerateSQLFromUserQuery(strQuery);
 
-				// Each batch opens its own connection. The connection is closed at the end only on
-				// the path that reads rows, and an exception skips the close.
-				OleDbConnection connection = new OleDbConnection(queryHelper.ConnectionString);
-				connection.Open();
-
-				// Want all results for browse list, not just folders
-				// See AddSubfolders
-				if (!IsBrowsing || !(m_searchScope is MyComputerFolder))
+				// Each batch opens its own connection, which is closed when the batch ends, also when
+				// the batch reads no rows or fails.
+				using (OleDbConnection connection = new OleDbConnection(queryHelper.ConnectionString))
 				{
-					bool bDoingIfNotTheseFilter = (m_includeIfNotTheseFilterList.Count > 0);
+					connection.Open();
 
-					// Get a command object to walk the result of the query.
-					OleDbCommand command = new OleDbCommand(strSQL, connection);
-
-					// Execute query
-					OleDbDataReader reader = command.ExecuteReader();
-
-					// Go through results
-					while (reader.Read())
+					// Want all results for browse list, not just folders
+					// See AddSubfolders
+					if (!IsBrowsing || !(m_searchScope is MyComputerFolder))
 					{
-						if (CancellationPending)
+						bool bDoingIfNotTheseFilter = (m_includeIfNotTheseFilterList.Count > 0);
+
+						// Get a command object to walk the result of the query.
+						OleDbCommand command = new OleDbCommand(strSQL, connection);
+
+						// Execute query
+						OleDbDataReader reader = command.ExecuteReader();
+
+						// Go through results
+						while (reader.Read())
 						{
-							break;
-						}
-
-						try
-						{
-							// Get data out of row
-							string data = reader.GetString(0);			// URI
-							string data2 = reader.GetString(1);			// Filename
-
-							// Parse to get path from URI
-							var uri = new Uri(data);
-							string localPath = uri.LocalPath;
-
-							// file names do not contain wildcards, so this won't match e.g. "*.*"
-							if (!Recursive &&
-								string.Compare(localPath,
-								Path.Combine(m_searchScope.Path, data2), true) != 0)
-							{
-								continue;
-							}
-
-							// Skip directories, they are added seperately and already taken care of
-							// This speeds up search by not pulling back directory information unnecessarily
-							// We already populate results this way in browse mode as well, so this isn't a problem
-							if (IncludeFolders && IsBrowsing && Directory.Exists(localPath))
-							{
-								continue;
-							}
-
-							string pathHumanVisible = null;
-							if (CanAddSearchResult(localPath, bDoingIfNotTheseFilter, ref pathHumanVisible))
-							{
-								results.Add(new FileSystemItemViewModel(localPath, pathHumanVisible));
-							}
-
-							// Provide feedback on progress and provide partial results
-							if (UpdateUI(ref results))
+							if (CancellationPending)
 							{
 								break;
 							}
 
-							// Each hit closes 1/20 of the gap to 95%, so progress moves from 0 to
-							// 4.75 to about 9.26 and never reaches 95 until it is set to 100.
-							Progress += ((95.0 - Progress) / 20.0);
-						}
-						catch (Exception)
-						{
-						}
-					}
+							try
+							{
+								// Get data out of row
+								string data = reader.GetString(0);			// URI
+								string data2 = reader.GetString(1);			// Filename
 
-					// Close up
-					reader.Close();
-					connection.Close();
+								// Parse to get path from URI
+								var uri = new Uri(data);
+								string localPath = uri.LocalPath;
+
+								// file names do not contain wildcards, so this won't match e.g. "*.*"
+								if (!Recursive &&
+									string.Compare(localPath,
+									Path.Combine(m_searchScope.Path, data2), true) != 0)
+								{
+									continue;
+								}
+
+								// Skip directories, they are added seperately and already taken care of
+								// This speeds up search by not pulling back directory information unnecessarily
+								// We already populate results this way in browse mode as well, so this isn't a problem
+								if (IncludeFolders && IsBrowsing && Directory.Exists(localPath))
+								{
+									continue;
+								}
+
+								string pathHumanVisible = null;
+								if (CanAddSearchResult(localPath, bDoingIfNotTheseFilter, ref pathHumanVisible))
+								{
+									results.Add(new FileSystemItemViewModel(localPath, pathHumanVisible));
+								}
+
+								// Provide feedback on progress and provide partial results
+								if (UpdateUI(ref results))
+								{
+									break;
+								}
+
+								// Each hit closes 1/20 of the gap to 95%, so progress moves from 0 to
+								// 4.75 to about 9.26 and never reaches 95 until it is set to 100.
+								Progress += ((95.0 - Progress) / 20.0);
+							}
+							catch (Exception)
+							{
+							}
+						}
+
+						// Close up
+						reader.Close();
+						connection.Close();
+					}
 				}
 			}
 
@@ -323,18 +335,25 @@ namespace SearchLocal
 				{
 					m_FolderWatcher.EnableRaisingEvents = true;
 				}
+			}
+			catch (Exception)
+			{
+			}
 
-				// Turn on folder watchers
-				foreach (FileSystemWatcher watcher in m_FolderWatchers)
+			// Turn on folder watchers; one that fails is reported and the others still go on
+			foreach (FileSystemWatcher watcher in m_FolderWatchers)
+			{
+				try
 				{
 					if (watcher.Path != "")
 					{
 						watcher.EnableRaisingEvents = true;
 					}
 				}
-			}
-			catch (Exception)
-			{
+				catch (Exception err)
+				{
+					System.Console.Error.WriteLine(err.ToString());
+				}
 			}
 		}
 
@@ -418,8 +437,8 @@ namespace SearchLocal
 						continue;
 					}
 
-					// Handlers are only attached while the watcher is off, which keeps the same
-					// handler from being added twice on repeated calls.
+					// Handlers are only attached while the watcher is off, and the watcher is then
+					// turned on, which keeps the same handler from being added twice on repeated calls.
 					if (watcher.EnableRaisingEvents == false)
 					{
 						watcher.Changed += new FileSystemEventHandler(OnChanged);
@@ -427,6 +446,7 @@ namespace SearchLocal
 						watcher.Deleted += new FileSystemEventHandler(OnDeleted);
 						watcher.Renamed += new RenamedEventHandler(OnRename);
 						watcher.Error += new ErrorEventHandler(OnError);
+						watcher.EnableRaisingEvents = true;
 					}
 				}
 				else

@@ -6,7 +6,7 @@ using Microsoft.Search.Interop;
 
 namespace System.Data.OleDb
 {
-    public class OleDbConnection
+    public class OleDbConnection : IDisposable
     {
         /// <summary>
         /// There is one provider here, the Windows Search stand-in, so the string isn't read.
@@ -25,6 +25,11 @@ namespace System.Data.OleDb
         public void Close()
         {
             IsOpen = false;
+        }
+
+        public void Dispose()
+        {
+            Close();
         }
     }
 

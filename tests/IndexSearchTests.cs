@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Microsoft.Search.Interop;
 using Providers;
 using Xunit;
 
@@ -25,7 +26,11 @@ namespace SearchLocal.Tests
             search = Host.Search(folder, "report", s => s.Recursive = true);
             Assert.Equal("report.txt,sub/report2.txt", Host.Found(search, folder));
 
-            Assert.Equal(0, Host.Search(folder, "", s => s.Recursive = true).Results.Count);
+            ISearchFolder scope = new FileSystemFolder(folder);
+            search = Host.Search(scope, "", s => s.Recursive = true);
+            Assert.Equal(0, search.Results.Count);
+            Assert.Equal(100.0, search.Progress);
+            Assert.Same(scope, search.Scope);
         }
 
         [Fact]
@@ -36,6 +41,10 @@ namespace SearchLocal.Tests
                 Enumerable.Range(0, 75).Select(n => ".e" + n).ToList());
 
             Assert.Equal("report.e3,report.e72", Host.Found(search, folder));
+
+            search = Host.Search(folder, "report", s => s.FilterListByFileExtensions =
+                Enumerable.Range(0, 70).Select(n => ".e" + n).ToList());
+            Assert.Equal("report.e3", Host.Found(search, folder));
         }
 
         [Fact]
@@ -52,6 +61,11 @@ namespace SearchLocal.Tests
         {
             string first = Host.Folder(true, "report-1.txt"), second = Host.Folder(false, "report-2.txt");
             Host.Folder(true, "report-3.txt");
+            // A folder that the user put in the crawl scope stays there
+            string users = Host.Folder(false);
+            CSearchCrawlScopeManager scopes = new CSearchManager().GetCatalog("SystemIndex").GetCrawlScopeManager();
+            scopes.AddUserScopeRule("file:///" + users + "\\", 1, 1, 0);
+            scopes.SaveAll();
             ISearch search = Host.Search(first, "report", s =>
             {
                 s.Recursive = true;
@@ -60,6 +74,7 @@ namespace SearchLocal.Tests
 
             Assert.Equal("WDSSearch", search.GetType().Name);
             Assert.Equal("report-1.txt,report-2.txt", Host.Found(search, null));
+            Assert.Equal(1, new CSearchManager().GetCatalog("SystemIndex").GetCrawlScopeManager().IncludedInCrawlScope(users));
         }
 
         [Fact]

@@ -48,6 +48,12 @@ namespace SearchLocal.Tests
             File.WriteAllText(Path.Combine(folder, "report-late.txt"), "");
             Host.WaitFor(() => false, 1000);
             Assert.Equal(found, Host.Found(search, folder));
+
+            // Listening again, asked twice, brings each change once
+            search.ListenForChanges(true);
+            search.ListenForChanges(true);
+            Change(search, folder, () => File.WriteAllText(Path.Combine(folder, "report-back.txt"), ""),
+                "moved/report-moved.txt,report-back.txt,report-changed.txt,report-new.txt,report-renamed.txt");
         }
 
         private static void Change(ISearch search, string folder, Action change, string found)
