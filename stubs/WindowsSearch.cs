@@ -76,11 +76,6 @@ namespace Microsoft.Search.Interop
             return folders.Split(new char[] { Path.PathSeparator }, StringSplitOptions.RemoveEmptyEntries).ToList();
         }
 
-        public void RevertToDefaultScopes()
-        {
-            m_rules = null;
-        }
-
         /// <summary>
         /// Takes a "file:///" URL of a folder, with or without a closing separator.
         /// </summary>
