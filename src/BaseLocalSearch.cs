@@ -368,7 +368,7 @@ namespace SearchLocal
             }
         }
 
-        private bool CheckIfFileMatchesSearchCriteria(string path, ref string shortCutTargetPath)
+        private bool CheckIfFileMatchesSearchCriteria(string path, ref string shortcutTargetPath)
         {
             if (RegularExp != null && RegularExp.Match(path).Success) // match filename with our pattern (catches if filename start or ends with pattern  
             {
@@ -378,7 +378,7 @@ namespace SearchLocal
 
                 // Check if this file is already found or needs to be added
                 //
-                if (CanAddSearchResult(path, bIncludeOtherFiles, ref shortCutTargetPath))
+                if (CanAddSearchResult(path, bIncludeOtherFiles, ref shortcutTargetPath))
                 {
                     return true;
                 }
@@ -388,10 +388,10 @@ namespace SearchLocal
 
         protected void OnCreated(object source, FileSystemEventArgs e)
         {
-            string shortCutTargetPath = null;
-            if (CheckIfFileMatchesSearchCriteria(e.FullPath, ref shortCutTargetPath))
+            string shortcutTargetPath = null;
+            if (CheckIfFileMatchesSearchCriteria(e.FullPath, ref shortcutTargetPath))
             {
-                Results.Add(new FileSystemItemViewModel(e.FullPath, shortCutTargetPath, null));
+                Results.Add(new FileSystemItemViewModel(e.FullPath, shortcutTargetPath, null));
             }
             // A new folder may hold matches that no event reports, so a debounced full refresh is
             // scheduled.
@@ -403,10 +403,10 @@ namespace SearchLocal
 
         protected void OnRename(object source, RenamedEventArgs e)
         {
-            string shortCutTargetPath = null;
+            string shortcutTargetPath = null;
             // The match is checked first, but an existing entry under the old or new name takes
             // priority over adding a new one.
-            bool isNewFileAMatch = CheckIfFileMatchesSearchCriteria(e.FullPath, ref shortCutTargetPath);
+            bool isNewFileAMatch = CheckIfFileMatchesSearchCriteria(e.FullPath, ref shortcutTargetPath);
 
             // Check if this file is already found for old/new names, or needs to be added
             //
@@ -430,7 +430,7 @@ namespace SearchLocal
             //
             if (isNewFileAMatch)
             {
-                Results.Add(new FileSystemItemViewModel(e.FullPath, shortCutTargetPath, null));
+                Results.Add(new FileSystemItemViewModel(e.FullPath, shortcutTargetPath, null));
             }
         }
 

@@ -229,8 +229,8 @@ namespace SearchLocal
 							break;
 						}
 
-						string data = System.IO.Path.GetFileName(item.Path);
-						if (!RegularExp.Match(data).Success)
+						string folderName = System.IO.Path.GetFileName(item.Path);
+						if (!RegularExp.Match(folderName).Success)
 						{
 							continue;
 						}
@@ -274,16 +274,16 @@ namespace SearchLocal
 							break;
 						}
 
-						string data = System.IO.Path.GetFileName(fullPath);
-						if (!RegularExp.Match(data).Success)
+						string fileName = System.IO.Path.GetFileName(fullPath);
+						if (!RegularExp.Match(fileName).Success)
 						{
 							continue;
 						}
 
-						string pathHumanVisible = null;
-						if (CanAddSearchResult(fullPath, bDoingIfNotTheseFilter, ref pathHumanVisible))
+						string shortcutTargetPath = null;
+						if (CanAddSearchResult(fullPath, bDoingIfNotTheseFilter, ref shortcutTargetPath))
 						{
-							results.Add(new FileSystemItemViewModel(fullPath, pathHumanVisible));
+							results.Add(new FileSystemItemViewModel(fullPath, shortcutTargetPath));
 						}
 
 						// Add results at appropriate point, check to see if we should bail

@@ -145,8 +145,8 @@ namespace SearchLocal
 
 					// Batch i covers the filter indexes from i*70 up to but not including
 					// (i+1)*70.
-					for (int nStart = i * 70;
-							nStart < Math.Min((i + 1) * 70, m_includeFilterList.Count); nStart++)
+					for (int nFilter = i * 70;
+							nFilter < Math.Min((i + 1) * 70, m_includeFilterList.Count); nFilter++)
 					{
 						if (nCount > 0)
 						{
@@ -154,7 +154,7 @@ namespace SearchLocal
 						}
 
 						whereCommands[i] += " SYSTEM.FILEEXTENSION='"
-							+ EscapeSqlLiteral(m_includeFilterList[nStart]) + "'";
+							+ EscapeSqlLiteral(m_includeFilterList[nFilter]) + "'";
 
 						nCount++;
 					}
@@ -227,17 +227,17 @@ namespace SearchLocal
 							try
 							{
 								// Get data out of row
-								string data = reader.GetString(0);			// URI
-								string data2 = reader.GetString(1);			// Filename
+								string itemUrl = reader.GetString(0);			// URI
+								string fileName = reader.GetString(1);			// Filename
 
 								// Parse to get path from URI
-								var uri = new Uri(data);
+								var uri = new Uri(itemUrl);
 								string localPath = uri.LocalPath;
 
 								// file names do not contain wildcards, so this won't match e.g. "*.*"
 								if (!Recursive &&
 									string.Compare(localPath,
-									Path.Combine(m_searchScope.Path, data2), true) != 0)
+									Path.Combine(m_searchScope.Path, fileName), true) != 0)
 								{
 									continue;
 								}
@@ -250,10 +250,10 @@ namespace SearchLocal
 									continue;
 								}
 
-								string pathHumanVisible = null;
-								if (CanAddSearchResult(localPath, bDoingIfNotTheseFilter, ref pathHumanVisible))
+								string shortcutTargetPath = null;
+								if (CanAddSearchResult(localPath, bDoingIfNotTheseFilter, ref shortcutTargetPath))
 								{
-									results.Add(new FileSystemItemViewModel(localPath, pathHumanVisible));
+									results.Add(new FileSystemItemViewModel(localPath, shortcutTargetPath));
 								}
 
 								// Provide feedback on progress and provide partial results
@@ -361,10 +361,10 @@ namespace SearchLocal
 		{
 			foreach (ISearchFolder item in m_searchScope.Subfolders)
 			{
-				string pathHumanVisible = null;
-				if (CanAddSearchResult(item.Path, false, ref pathHumanVisible))
+				string shortcutTargetPath = null;
+				if (CanAddSearchResult(item.Path, false, ref shortcutTargetPath))
 				{
-					results.Add(new FileSystemItemViewModel(item.Path, pathHumanVisible));
+					results.Add(new FileSystemItemViewModel(item.Path, shortcutTargetPath));
 				}
 			}
 		}
