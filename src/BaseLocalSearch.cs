@@ -329,7 +329,7 @@ namespace SearchLocal
 
             for (int i = Results.Count - 1; i >= 0; i--)
             {
-                ISearchResultViewModel SRVM = Results[i]; ;
+                ISearchResultViewModel SRVM = Results[i];
                 if (String.Compare(SRVM.URI, e.FullPath, true) == 0)  // ignore case
                 {
                     // A delete event can come for a path that exists again, for example after a
@@ -358,7 +358,7 @@ namespace SearchLocal
 
             for (int i = Results.Count - 1; i >= 0; i--)
             {
-                ISearchResultViewModel SRVM = Results[i]; ;
+                ISearchResultViewModel SRVM = Results[i];
                 if (String.Compare(SRVM.URI, e.FullPath, true) == 0) // ignore case
                 {
                     // refresh the thumbnail

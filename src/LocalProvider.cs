@@ -148,8 +148,7 @@ namespace SearchLocal
         }
         public override ISearchFolder GetFolder(string path)
         {
-            ISearchFolder folder = new FileSystemFolder(path);
-            return folder;
+            return new FileSystemFolder(path);
         }
 
         /// <summary>
@@ -234,10 +233,8 @@ namespace SearchLocal
 
         public void Download(string appLangDir)
         {
-            ProcessStartInfo info;
             string url = "http://apps.example/redirect?_redirect=command&app=cdgs&version=x5&function=msds&lang=" + appLangDir;
-            info = new ProcessStartInfo(url);
-            Process.Start(info);
+            Process.Start(new ProcessStartInfo(url));
         }
 
         // interface implementation from ITemplateProvider 
@@ -406,7 +403,7 @@ namespace SearchLocal
                     using (CdrContainer cdrFile = new CdrContainer(filePath, ZipFileOpenMode.Read))
                     {
                         metaData.AssetType = AssetType.Fill.ToString();
-                        metaData.CoreVersion = (double)(cdrFile.GetValueMetadata<int>(CdrMetadataProperty.CoreVersion));
+                        metaData.CoreVersion = cdrFile.GetValueMetadata<int>(CdrMetadataProperty.CoreVersion);
                         metaData.NumPages = cdrFile.GetValueMetadata<int>(CdrMetadataProperty.NumPages);
                         metaData.PageDimensions = cdrFile.GetStringMetadata(CdrMetadataProperty.PageDimensions);
                         metaData.PageSizeName = cdrFile.GetStringMetadata(CdrMetadataProperty.PageSizeName);

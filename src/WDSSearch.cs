@@ -74,14 +74,14 @@ namespace SearchLocal
 				{
 					if (crawlScopeManager.IncludedInCrawlScope(folder.Path) == 0)
 					{
-						crawlScopeManager.AddUserScopeRule("file:///" + folder.Path + "\\", 1, 1, (uint)0);
+						crawlScopeManager.AddUserScopeRule("file:///" + folder.Path + "\\", 1, 1, 0);
 					}
 				}
 			}
 			else if (m_searchScope != null && !(m_searchScope is MyComputerFolder) &&
 				crawlScopeManager.IncludedInCrawlScope(m_searchScope.Path) == 0)
 			{
-				crawlScopeManager.AddUserScopeRule("file:///" + m_searchScope.Path + "\\", 1, 1, (uint)0);
+				crawlScopeManager.AddUserScopeRule("file:///" + m_searchScope.Path + "\\", 1, 1, 0);
 			}
 			crawlScopeManager.SaveAll();
 
@@ -429,7 +429,7 @@ namespace SearchLocal
 
 			foreach (FileSystemWatcher watcher in m_FolderWatchers)
 			{
-				if (bWatch == true)
+				if (bWatch)
 				{
 					// Ensure the folder exists before starting out, or change watcher won't work
 					if (!Directory.Exists(watcher.Path))
@@ -439,7 +439,7 @@ namespace SearchLocal
 
 					// Handlers are only attached while the watcher is off, and the watcher is then
 					// turned on, which keeps the same handler from being added twice on repeated calls.
-					if (watcher.EnableRaisingEvents == false)
+					if (!watcher.EnableRaisingEvents)
 					{
 						watcher.Changed += new FileSystemEventHandler(OnChanged);
 						watcher.Created += new FileSystemEventHandler(OnCreated);
