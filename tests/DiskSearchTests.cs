@@ -8,7 +8,7 @@ using Xunit;
 namespace SearchLocal.Tests
 {
     /// <summary>
-    /// The disk walk (SlowSearch): jobs 2, 3, 4, 6, 7, 9 and 10, and the rules they rest on.
+    /// The disk walk (SlowSearch) and the rules it rests on.
     /// </summary>
     public class DiskSearchTests
     {

@@ -9,8 +9,8 @@ using Xunit;
 namespace SearchLocal.Tests
 {
     /// <summary>
-    /// The Windows Search query (WDSSearch) and the provider's Windows Search status: jobs 5, 6
-    /// and 16, and the rules they rest on.
+    /// The Windows Search query (WDSSearch) and the provider's Windows Search status, and the
+    /// rules they rest on.
     /// </summary>
     public class IndexSearchTests
     {

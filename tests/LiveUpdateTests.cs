@@ -8,7 +8,7 @@ using Xunit;
 namespace SearchLocal.Tests
 {
     /// <summary>
-    /// Job 8: the results follow the disk while the search listens for changes.
+    /// The results follow the disk while the search listens for changes.
     /// </summary>
     public class LiveUpdateTests
     {

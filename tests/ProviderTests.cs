@@ -8,7 +8,7 @@ using Xunit;
 namespace SearchLocal.Tests
 {
     /// <summary>
-    /// The provider itself: its root folder, file metadata, items and deletion (jobs 1 and 11-15).
+    /// The provider itself: its root folder, file metadata, items and deletion.
     /// </summary>
     public class ProviderTests
     {
